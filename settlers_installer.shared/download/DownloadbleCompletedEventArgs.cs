@@ -1,0 +1,8 @@
+using System;
+
+namespace settlers_installer.shared.download
+{
+    public class DownloadbleCompletedEventArgs : EventArgs
+    {
+    }
+}
