@@ -68,6 +68,8 @@ namespace settlers_installer.shared.Tests
             Assert.Equal(1, completions);
             Registry.SetValue(GameKey, "HDPatchTestJobVersionDownloaded", downloadable.RemoteVersion);
             Assert.True(downloadable.IsZipAvailable());
+            Directory.CreateDirectory(Constants.S4HE_AppPath + @"\TestPatch\settings");
+            File.WriteAllText(Constants.S4HE_AppPath + @"\TestPatch\settings\payload.bin", "older install");
             Assert.True(await downloadable.ExtractFile());
             Assert.Equal(payload, File.ReadAllBytes(Constants.S4HE_AppPath + @"\TestPatch\settings\payload.bin"));
             Registry.SetValue(GameKey, "HDPatchTestJobVersionInstalled", downloadable.RemoteVersion);
