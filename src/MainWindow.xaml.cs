@@ -279,18 +279,18 @@ namespace S4HD_Installer
 
         private static void RemoveFiles()
         {
-            string path1 = Constants.S4HE_AppPath + "\\Plugins\\S4HD-Patch.asi";
-            string path2 = Constants.S4HE_AppPath + "\\Plugins\\S4HD-Manager.dll";
-            string path3 = Constants.S4HE_AppPath + "\\Plugins\\HDPatch";
+            string patchPluginPath = Constants.S4HE_AppPath + "\\Plugins\\S4HD-Patch.asi";
+            string managerPath = Constants.S4HE_AppPath + "\\Plugins\\S4HD-Manager.dll";
+            string hdPatchFolder = Constants.S4HE_AppPath + "\\Plugins\\HDPatch";
             
-            if (File.Exists(path1))
-                File.Delete(path1);
+            if (File.Exists(patchPluginPath))
+                File.Delete(patchPluginPath);
 
-            if (File.Exists(path2))
-                File.Delete(path2);
+            if (File.Exists(managerPath))
+                File.Delete(managerPath);
 
-            if (Directory.Exists(path3))
-                Directory.Delete(path3, true);
+            if (Directory.Exists(hdPatchFolder))
+                Directory.Delete(hdPatchFolder, true);
         }
 
         private static void ResetRegistry()
