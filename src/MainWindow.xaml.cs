@@ -104,7 +104,7 @@ namespace S4HD_Installer
             }
             else if (uistate == UISate.UpdatesAvailable)
             {
-                settlers_installer.shared.exe.Exe.CheckandSetLaa();
+                Exe.CheckandSetLaa();
                 DownloadUpdate();
             }
             else
