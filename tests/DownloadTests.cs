@@ -55,7 +55,7 @@ namespace settlers_installer.shared.Tests
         [Fact]
         public async Task DownloadExtractAndRecordLikeMainWindow()
         {
-            ResumableDownloadable downloadable = Create("TestJob", CancellationToken.None);
+            ResumableDownloadable downloadable = Create("TestUpdate", CancellationToken.None);
             List<double> progress = new List<double>();
             int completions = 0;
             ResumableDownloadable.AddProgressChangedEventHandler((s, e) => { if (s == downloadable) progress.Add(e.Progress); });
@@ -66,13 +66,13 @@ namespace settlers_installer.shared.Tests
             Assert.NotEmpty(progress);
             Assert.Equal(100, progress[progress.Count - 1]);
             Assert.Equal(1, completions);
-            Registry.SetValue(GameKey, "HDPatchTestJobVersionDownloaded", downloadable.RemoteVersion);
+            Registry.SetValue(GameKey, "HDPatchTestUpdateVersionDownloaded", downloadable.RemoteVersion);
             Assert.True(downloadable.IsZipAvailable());
             Directory.CreateDirectory(Constants.S4HE_AppPath + @"\TestPatch\settings");
             File.WriteAllText(Constants.S4HE_AppPath + @"\TestPatch\settings\payload.bin", "older install");
             Assert.True(await downloadable.ExtractFile());
             Assert.Equal(payload, File.ReadAllBytes(Constants.S4HE_AppPath + @"\TestPatch\settings\payload.bin"));
-            Registry.SetValue(GameKey, "HDPatchTestJobVersionInstalled", downloadable.RemoteVersion);
+            Registry.SetValue(GameKey, "HDPatchTestUpdateVersionInstalled", downloadable.RemoteVersion);
             Assert.False(downloadable.HasUpdateAvailable());
         }
 
